@@ -260,7 +260,7 @@ using System.Collections.Specialized;
    int tablewidth = 0;
    writer.WriteLine("<tr>");
    HtmlTableCell hc = new HtmlTableCell();
-   hc.InnerText = HttpUtility.HtmlEncode(Title);
+   hc.InnerText = Title;
    hc.Align = "center";
    hc.Style.Add("background","#00CCFF");
    hc.Style.Add("font-weight","bold");
@@ -304,7 +304,7 @@ using System.Collections.Specialized;
    hc.Align = "center";
    hc.Style.Add("font-weight","bold");
    hc.Style.Add("background","#00CCFF");
-   hc.InnerText = HttpUtility.HtmlEncode(df.ColumnName);
+   hc.InnerText = df.ColumnName;
    hc.RenderControl(writer);
    i++;
   }
@@ -317,7 +317,7 @@ using System.Collections.Specialized;
   {
    string cname = df.Name;
    HtmlTableCell hc = new HtmlTableCell();
-   hc.InnerText = HttpUtility.HtmlEncode(drv[cname].ToString());
+   hc.InnerText = drv[cname].ToString();
    string tp = GetDataType(DT.Columns[cname].DataType.ToString());
    switch(tp)
    {
@@ -479,7 +479,7 @@ using System.Collections.Specialized;
     case "number":
      hc.Align = "right";
      hc.Style.Add("mso-number-format",GetNumberFormat(0));
-     hc.InnerText = HttpUtility.HtmlEncode(totalList[df.Name].ToString());
+     hc.InnerText = totalList[df.Name].ToString();
      // Each sum is reset to zero after it is written, so the next group starts counting from
      // nothing. The grand total is written only once, at the end.
      totalList[df.Name] = 0;
@@ -487,7 +487,7 @@ using System.Collections.Specialized;
     case "decimal":
      hc.Align = "right";
      hc.Style.Add("mso-number-format",GetNumberFormat(df.Decimal));
-     hc.InnerText = HttpUtility.HtmlEncode(totalList[df.Name].ToString());
+     hc.InnerText = totalList[df.Name].ToString();
      totalList[df.Name] = 0;
      break;
     }

@@ -27,7 +27,7 @@ public class WebPrintTests
 		dt.Columns.Add("amt",typeof(decimal));
 		dt.Columns.Add("day",typeof(DateTime));
 		dt.Rows.Add(new object[]{"B","x",1000,1.50m,new DateTime(2020,1,2)});
-		dt.Rows.Add(new object[]{"A","y",2,2.25m,DBNull.Value});
+		dt.Rows.Add(new object[]{"A","R&D <b>",2,2.25m,DBNull.Value});
 		dt.Rows.Add(new object[]{"B","z",3,0.25m,new DateTime(2020,1,3)});
 		dt.Rows.Add(new object[]{"A","w",4,1m,new DateTime(2020,1,4)});
 		return dt;
@@ -101,17 +101,18 @@ public class WebPrintTests
 	{
 		string columns=Columns;
 		ExcelPrint print=new ExcelPrint(ref columns,Sales());
-		print.Title="Sales";
+		print.Title="T&C x";
 		MemoryStream stream=new MemoryStream();
 		print.PrintTo(stream);
 
 		string[] rows=ExcelRows(Encoding.GetEncoding("GB2312").GetString(stream.ToArray()));
 		Assert.Equal(new string[]{
-			"Sales",
+			"T&amp;C x",
 			DateTime.Now.ToString("yyyy-MM-dd"),
 			"Group|Name|Qty|Amount|Day"},new string[]{rows[0],rows[1],rows[2]});
 		Assert.StartsWith("A|",rows[3]);
 		Assert.StartsWith("A|",rows[4]);
+		Assert.Contains("A|R&amp;D &lt;b&gt;|2|2.25|",rows);
 		Assert.Equal("&nbsp;&nbsp;Group小计||6|3.25|",rows[5]);
 		Assert.StartsWith("B|",rows[6]);
 		Assert.StartsWith("B|",rows[7]);
@@ -175,7 +176,7 @@ public class WebPrintTests
 			"Sales||||",
 			DateTime.Now.ToString("yyyy-MM-dd")+"||||",
 			"Group|Name|Qty|Amount|Day",
-			"A|y|2|2.25|",
+			"A|R&D <b>|2|2.25|",
 			"A|w|4|1.00|2020-01-04",
 			"Group小计||6|3.25|",
 			"B|x|1,000|1.50|2020-01-02",
