@@ -28,8 +28,8 @@ namespace TELRERIX.Web.WebPrint
 		}
 		public LFormPrint(XmlDocument xdoc, DataView dv)
 		{
-			// Each child of the first node of the document describes one field.
-			foreach (XmlNode node in xdoc.FirstChild.ChildNodes)
+			// Each element under the root of the document describes one field.
+			foreach (XmlNode node in xdoc.DocumentElement.SelectNodes("*"))
 			{
 				this.DataFieldCol.Add(new DataField(node));
 			}
@@ -43,7 +43,7 @@ namespace TELRERIX.Web.WebPrint
 			XmlDocument xdoc=new XmlDocument();
 			xdoc.LoadXml(xmlstr);
 
-			foreach (XmlNode node in xdoc.FirstChild.ChildNodes)
+			foreach (XmlNode node in xdoc.DocumentElement.SelectNodes("*"))
 			{
 				this.DataFieldCol.Add(new DataField(node));
 			}

@@ -36,11 +36,11 @@ using System.Collections.Specialized;
   {
   }
   /// <summary>
-  /// Each child of the document's first node describes one column, in display order.
+  /// Each element under the document's root describes one column, in display order.
   /// </summary>
   public ExcelPrint(XmlDocument xdoc,DataView dv)
   {
-  foreach(XmlNode xn in xdoc.FirstChild.ChildNodes)
+  foreach(XmlNode xn in xdoc.DocumentElement.SelectNodes("*"))
   {
    DataFieldCol.Add(new DataField(xn));
   }
@@ -53,7 +53,7 @@ using System.Collections.Specialized;
   {
   XmlDocument xdoc = new XmlDocument();
   xdoc.LoadXml(xmlstr);
-  foreach(XmlNode xn in xdoc.FirstChild.ChildNodes)
+  foreach(XmlNode xn in xdoc.DocumentElement.SelectNodes("*"))
   {
    DataFieldCol.Add(new DataField(xn));
   }

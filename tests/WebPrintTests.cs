@@ -14,7 +14,7 @@ using Xunit;
 
 public class WebPrintTests
 {
-	const string Columns="<cols><c name='grp' colname='Group' groupby='true'/><c name='name' colname='Name'/>"
+	const string Columns="<?xml version='1.0'?><!-- columns --><cols><c name='grp' colname='Group' groupby='true'/><c name='name' colname='Name'/>"
 		+"<c name='qty' colname='Qty' needcalc='true'/><c name='amt' colname='Amount' needcalc='true' decimal='2'/>"
 		+"<c name='day' colname='Day'/></cols>";
 
@@ -238,7 +238,7 @@ public class WebPrintTests
 		dt.Rows.Add(new object[]{"B","x","n",4});
 		dt.Rows.Add(new object[]{"A","y","n",DBNull.Value});
 		XmlDocument columns=new XmlDocument();
-		columns.LoadXml("<cols><c name='outer' colname='Outer' groupby='true'/><c name='inner' colname='Inner' groupby='true'/>"
+		columns.LoadXml("<?xml version='1.0'?><cols><c name='outer' colname='Outer' groupby='true'/><c name='inner' colname='Inner' groupby='true'/>"
 			+"<c name='note' colname='Note' needcalc='true'/><c name='qty' colname='Qty' needcalc='true'/></cols>");
 
 		string[] rows;
