@@ -587,7 +587,7 @@ namespace TELRERIX.Web.WebPrint
 					cell.Value = totalstr;
 					cell.Align = AlignStyle.Left;
 				}
-				else if (df.NeedCalc) 
+				else if (df.NeedCalc && !df.GroupBy) 
 				{
 					string t_calc="0";
 					switch(GetDataType(this.dataTable.Columns[df.Name].DataType.ToString()))

@@ -471,7 +471,7 @@ using System.Collections.Specialized;
    }
    else
    {
-   if(df.NeedCalc)
+   if(df.NeedCalc && !df.GroupBy)
    {
     string tp = GetDataType(DT.Columns[df.Name].DataType.ToString());
     switch(tp)

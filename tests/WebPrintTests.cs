@@ -231,14 +231,16 @@ public class WebPrintTests
 	{
 		DataTable dt=new DataTable();
 		dt.Columns.Add("outer",typeof(string));
-		dt.Columns.Add("inner",typeof(string));
+		dt.Columns.Add("inner",typeof(int));
 		dt.Columns.Add("note",typeof(string));
 		dt.Columns.Add("qty",typeof(long));
-		dt.Rows.Add(new object[]{"A","x","n",1});
-		dt.Rows.Add(new object[]{"B","x","n",4});
-		dt.Rows.Add(new object[]{"A","y","n",DBNull.Value});
+		dt.Rows.Add(new object[]{"A",1,"n",1});
+		dt.Rows.Add(new object[]{"B",1,"n",4});
+		dt.Rows.Add(new object[]{"A",2,"n",DBNull.Value});
+		// A group column is not summed, even when needcalc is set.
 		XmlDocument columns=new XmlDocument();
-		columns.LoadXml("<?xml version='1.0'?><cols><c name='outer' colname='Outer' groupby='true'/><c name='inner' colname='Inner' groupby='true'/>"
+		columns.LoadXml("<?xml version='1.0'?><cols><c name='outer' colname='Outer' groupby='true'/>"
+			+"<c name='inner' colname='Inner' groupby='true' needcalc='true'/>"
 			+"<c name='note' colname='Note' needcalc='true'/><c name='qty' colname='Qty' needcalc='true'/></cols>");
 
 		string[] rows;
@@ -261,12 +263,12 @@ public class WebPrintTests
 		}
 		Assert.Equal(new string[]{
 			"Outer|Inner|Note|Qty",
-			"A|x|n|1",
+			"A|1|n|1",
 			"Inner小计|||1",
-			"A|y|n|",
+			"A|2|n|",
 			"Inner小计|||0",
 			"Outer小计|||1",
-			"B|x|n|4",
+			"B|1|n|4",
 			"Inner小计|||4",
 			"Outer小计|||4",
 			"合计|||5"},rows);
