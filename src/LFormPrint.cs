@@ -229,7 +229,6 @@ namespace TELRERIX.Web.WebPrint
 			//打印字段栏
 			PrintColumns();
 			//打印
-			int i_row=0;
 			this.isfirstrow=true;
 			foreach(DataRowView drv in this.dataView)
 			{
@@ -237,7 +236,6 @@ namespace TELRERIX.Web.WebPrint
 				// Otherwise that row would be counted under the old group's subtotal line.
 				PrintGroupRow(drv);
 				PrintDataRow(drv);
-				i_row++;
 			}
 			// The null call marks the end of the data. Every group is closed and printed, and then
 			// the grand total if any field is summed.

@@ -503,7 +503,6 @@ using System.Collections.Specialized;
   this.PrintBegin();
   this.PrintTitle();
   this.PrintColumns();
-  int rownum = 0;
   isfirstrow = true;
   foreach(DataRowView drv in DV)
   {
@@ -511,7 +510,6 @@ using System.Collections.Specialized;
    // are added to the sums only afterwards. This keeps each subtotal limited to the rows above it.
    this.PrintGroupRow(drv);
    this.PrintDataRow(drv);
-   rownum ++;
   }
   this.PrintGroupRow(null);
   this.PrintEnd();
@@ -525,13 +523,11 @@ using System.Collections.Specialized;
   this.PrintBegin();
   this.PrintTitle();
   this.PrintColumns();
-  int rownum = 0;
   isfirstrow = true;
   foreach(DataRowView drv in DV)
   {
    this.PrintGroupRow(drv);
    this.PrintDataRow(drv);
-   rownum ++;
   }
   this.PrintGroupRow(null);
   this.PrintEnd();
